@@ -246,7 +246,7 @@ internal static class Recap {
         var lines = Lines();
         if (lines.Count == 0) { Plugin.Log.LogInfo("[Recap] Nothing to show."); yield break; }
         // The recap goes to the banner and to the truck's chat.
-        Banner.Send("Level Recap", lines.ToArray(), keepChat: true);
+        Banner.Send("Level Recap", lines.ToArray(), endOfLevel: true);
         Announce.Truck("<color=#ffd84d><b>LEVEL RECAP</b></color>\n" + string.Join("\n", lines), false);
         Plugin.Log.LogInfo("[Recap] " + string.Join(" | ", lines));
     }

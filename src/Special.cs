@@ -630,7 +630,7 @@ namespace ChaosParty
             var lines = Events.EffectLines(ev);
             string effect = lines.Count > 0 ? "\n" + string.Join("\n", lines) : "";
             Announce.Truck($"<color=#ff9c00><b>MYSTERY REVEALED: {ev.Hidden.Name.ToUpperInvariant()}</b></color>\n{ev.Hidden.Text}{effect}",
-                important: false);
+                banner: false);
             var popup = new List<string> { ev.Hidden.Text };
             popup.AddRange(lines);
             Banner.Send(ev.Hidden.Name, popup.ToArray());
