@@ -11,6 +11,8 @@ using UnityEngine;
 Chainloader.LoadPlugin(typeof(ChaosParty.Plugin).Assembly);
 
 GameBoot.HostLobby("Chaos lobby");
+// A room too big for the server is made again on the next frame, back on the master server.
+Frames.Step();
 foreach (string name in new[] { "Ann", "Bo", "Cy", "Di", "Ed" }) PhotonNetwork.RemoteJoin(name);
 Console.WriteLine($"-- Lobby: {PhotonNetwork.CurrentRoom.PlayerCount} players, room size {PhotonNetwork.CurrentRoom.MaxPlayers}.");
 

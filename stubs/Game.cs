@@ -156,9 +156,11 @@ public class NetworkConnect : MonoBehaviourPunCallbacks
         instance = this;
     }
 
+    // Random matchmaking joins any room or makes one; otherwise the room by its name.
     public override void OnConnectedToMaster()
     {
-        TryJoiningRoom();
+        if (GameManager.instance.connectRandom) PhotonNetwork.JoinRandomOrCreateRoom(new RoomOptions { MaxPlayers = GameManager.instance.maxPlayers });
+        else TryJoiningRoom();
     }
 
     private void TryJoiningRoom()
@@ -267,9 +269,10 @@ public class RunManager : MonoBehaviour
         // The lobby is open in the lobby menu and closes when the run starts.
         if (SemiFunc.IsMasterClient() && (SemiFunc.MenuLevel() || _changeLevelType == ChangeLevelType.LobbyMenu))
         {
-            PhotonNetwork.SetRoomOpen(!SemiFunc.MenuLevel());
-            if (SemiFunc.MenuLevel()) SteamLobbyManager.instance.LockLobby();
-            else SteamLobbyManager.instance.UnlockLobby(true);
+            bool toMenu = _changeLevelType == ChangeLevelType.LobbyMenu;
+            PhotonNetwork.SetRoomOpen(toMenu);
+            if (toMenu) SteamLobbyManager.instance.UnlockLobby(true);
+            else SteamLobbyManager.instance.LockLobby();
         }
         if (_changeLevelType == ChangeLevelType.LobbyMenu) levelCurrent = levelLobbyMenu;
         else if (_levelFailed) levelCurrent = levelArena;
@@ -426,14 +429,15 @@ public class LevelGenerator : MonoBehaviour
         }
     }
 
-    // Places every avatar in the player list at the truck.
+    // Places every avatar in the player list at the truck, side by side.
     internal void PlayerSpawn()
     {
+        Vector3 truck = LevelPathPoints.First(p => p.Truck).transform.position;
         int i = 0;
         foreach (PlayerAvatar p in GameDirector.instance.PlayerList)
         {
             if (p == null) continue;
-            p.transform.position = new Vector3(0f, 0f, 1.5f * i++);
+            p.transform.position = truck + new Vector3(0f, 0f, 1.5f * i++);
             p.spawned = true;
         }
     }

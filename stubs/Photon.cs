@@ -229,6 +229,8 @@ namespace Photon.Pun
 
         public static bool CreateRoom(string roomName, RoomOptions roomOptions)
         {
+            // The request is on its way until the server answers.
+            NetworkClientState = ClientState.Joining;
             if (roomOptions.MaxPlayers > ServerMaxPlayers)
             {
                 Callbacks(c => c.OnCreateRoomFailed(32766, $"Max players peer room value is too big. Server maximum: {ServerMaxPlayers}"));
@@ -242,6 +244,15 @@ namespace Photon.Pun
             Callbacks(c => c.OnCreatedRoom());
             Callbacks(c => c.OnJoinedRoom());
             return true;
+        }
+
+        // No other room exists in process, so random matchmaking makes one with a name of its own.
+        public static bool JoinRandomOrCreateRoom(RoomOptions roomOptions) => CreateRoom("Random room " + (lastActor + 1), roomOptions);
+
+        public static void Disconnect()
+        {
+            CurrentRoom = null;
+            NetworkClientState = ClientState.Disconnected;
         }
 
         public static void LeaveRoom()
