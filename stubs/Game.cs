@@ -649,12 +649,16 @@ public partial class PunManager : MonoBehaviour
         photonView = GetComponent<PhotonView>();
     }
 
-    // The game's tester command: gives a player upgrade levels on every client's sheet.
+    // The most levels an upgrade can reach.
+    public const int upgradeLevelMax = 10;
+
+    // The game's tester command: gives a player upgrade levels on every client's sheet, up to the
+    // most an upgrade can reach.
     public void TesterUpgradeCommandRPC(string _steamID, string upgradeName, int upgradeNum, PhotonMessageInfo _info)
     {
         var sheet = StatsManager.instance.Upgrade(upgradeName);
         sheet.TryGetValue(_steamID, out int have);
-        sheet[_steamID] = Mathf.Max(0, have + upgradeNum);
+        sheet[_steamID] = Mathf.Clamp(have + upgradeNum, 0, upgradeLevelMax);
     }
 
     // Sends every stat sheet to the other players.
