@@ -110,4 +110,11 @@ internal static class Host
             }
         }
     }
+
+    // Only the event of this name, every level.
+    internal static void Only(string name)
+    {
+        Only(Events.Kind.None);
+        foreach (Events.Def def in Events.All) def.Enabled.Value = def.Name == name;
+    }
 }
