@@ -41,7 +41,7 @@ namespace ChaosParty
 
         private class Originals
         {
-            public int Items, Upgrades, HealthPacks;
+            public int Items, Upgrades, HealthPacks, Consumables;
         }
 
         /// <summary>
@@ -77,6 +77,7 @@ namespace ChaosParty
                     {
                         Items = shop.itemSpawnTargetAmount,
                         Upgrades = shop.itemUpgradesAmount,
+                        Consumables = shop.itemConsumablesAmount,
                         HealthPacks = shop.itemHealthPacksAmount
                     };
                     saved[id] = orig;
@@ -88,7 +89,7 @@ namespace ChaosParty
                 shop.itemSpawnTargetAmount = Mathf.Max(0, Mathf.RoundToInt(orig.Items * f));
                 shop.itemUpgradesAmount = Mathf.Max(0, Mathf.RoundToInt(orig.Upgrades * f));
                 shop.itemHealthPacksAmount = Mathf.Max(0, Mathf.RoundToInt(orig.HealthPacks * f));
-                shop.itemConsumablesAmount = Mathf.Max(0, Mathf.RoundToInt(shop.itemConsumablesAmount * f));
+                shop.itemConsumablesAmount = Mathf.Max(0, Mathf.RoundToInt(orig.Consumables * f));
 
                 // The postfix tops up in this order, so upgrades claim spare volumes before health
                 // packs, crystals and items.
