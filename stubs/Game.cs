@@ -267,8 +267,8 @@ public class RunManager : MonoBehaviour
         // The lobby is open in the lobby menu and closes when the run starts.
         if (SemiFunc.IsMasterClient() && (SemiFunc.MenuLevel() || _changeLevelType == ChangeLevelType.LobbyMenu))
         {
-            PhotonNetwork.SetRoomOpen(!SemiFunc.MenuLevel());
-            if (SemiFunc.MenuLevel()) SteamLobbyManager.instance.LockLobby();
+            PhotonNetwork.SetRoomOpen(_changeLevelType == ChangeLevelType.LobbyMenu);
+            if (_changeLevelType != ChangeLevelType.LobbyMenu) SteamLobbyManager.instance.LockLobby();
             else SteamLobbyManager.instance.UnlockLobby(true);
         }
         if (_changeLevelType == ChangeLevelType.LobbyMenu) levelCurrent = levelLobbyMenu;
