@@ -170,10 +170,13 @@ public class ValuableDirector : MonoBehaviour
         {
             var go = new GameObject((i < big ? "Valuable Big " : "Valuable Small ") + i, typeof(PhotonView));
             go.transform.position = points[i % points.Count].transform.position + new Vector3(0f, 0f, 2f + i / points.Count);
+            // As from a prefab: every part is there before any of them wakes.
+            go.SetActive(false);
             go.AddComponent<RoomVolumeCheck>();
             go.AddComponent<PhysGrabObject>();
             go.AddComponent<PhysGrabObjectImpactDetector>();
             var valuable = go.AddComponent<ValuableObject>();
+            go.SetActive(true);
             PhotonView view = go.GetComponent<PhotonView>();
             view.InstantiationId = view.ViewID;
             view.RPC("DollarValueSetRPC", RpcTarget.All, Mathf.Round(share * (i < big ? 3f : 1f)));

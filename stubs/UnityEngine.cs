@@ -17,7 +17,7 @@ namespace UnityEngine
     public class Object
     {
         private static int nextId;
-        private readonly int id = ++nextId;
+        private int id = ++nextId;
         private string objectName;
         internal bool destroyed;
 
@@ -26,6 +26,8 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value; }
 
         public int GetInstanceID() => id;
+
+        internal void Renumber() => id = ++nextId;
 
         // Unity's null rule: a destroyed object equals null.
         public static bool operator ==(Object a, Object b)
@@ -200,7 +202,13 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        internal Component Copy() => (Component)MemberwiseClone();
+        // A copy is a new object, with an id of its own.
+        internal Component Copy()
+        {
+            var copy = (Component)MemberwiseClone();
+            copy.Renumber();
+            return copy;
+        }
     }
 
     public class Transform : Component
