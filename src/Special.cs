@@ -676,4 +676,25 @@ namespace ChaosParty
             catch (Exception e) { Plugin.Log.LogError($"Recap kill hook failed: {e}"); }
         }
     }
+
+    // The host's break decides the loss, and the RPC carries it to everyone.
+    [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]
+    internal static class SpecialBreakPatch
+    {
+        private static void Prefix(PhysGrabObjectImpactDetector __instance, ref float valueLost)
+        {
+            try { Special.BreakLoss(__instance, ref valueLost); }
+            catch (Exception e) { Plugin.Log.LogError($"Break hook failed: {e}"); }
+        }
+    }
+
+    [HarmonyPatch(typeof(ItemAttributes), "GetValue")]
+    internal static class SpecialShopPricePatch
+    {
+        private static void Postfix(ItemAttributes __instance)
+        {
+            try { Special.ShopPrice(__instance); }
+            catch (Exception e) { Plugin.Log.LogError($"Shop price hook failed: {e}"); }
+        }
+    }
 }
