@@ -65,6 +65,8 @@ internal static class Host
         setup?.Invoke();
         UnityEngine.Random.InitState(7);
         if (!PhotonNetwork.InRoom) GameBoot.HostLobby("tests");
+        // A new save for every test.
+        StatsManager.instance.SaveFileCreate();
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
         Frames.Step();
         foreach (Photon.Realtime.Player p in PhotonNetwork.CurrentRoom.Players.Values.Where(p => !p.IsLocal).ToList()) PhotonNetwork.RemoteLeave(p);
