@@ -382,19 +382,21 @@ public class LevelGenerator : MonoBehaviour
         StartCoroutine(Generate());
     }
 
-    // The game's order: tiles, enemies, valuables, players, then the round starts.
+    // The game's order: tiles, enemies, valuables, players, then the round starts. Only a level
+    // has enemies, valuables and a round.
     private IEnumerator Generate()
     {
         yield return null;
         TileGeneration();
-        if (SemiFunc.IsMasterClientOrSingleplayer())
+        bool round = SemiFunc.IsMasterClientOrSingleplayer() && SemiFunc.RunIsLevel();
+        if (round)
         {
             EnemyDirector.instance.AmountSetup();
             ValuableDirector.instance.SetupHost();
         }
         PlayerSpawn();
         Generated = true;
-        if (SemiFunc.IsMasterClientOrSingleplayer())
+        if (round)
         {
             EnemyDirector.instance.SpawnAll();
             RoundDirector.instance.StartRound();
