@@ -86,6 +86,12 @@ public class ItemAttributes : MonoBehaviour
         instanceName = item.itemName + "/" + GetInstanceID();
     }
 
+    // An item that appears in a level joins the run's items, which the host keeps.
+    private void Start()
+    {
+        if (SemiFunc.IsMasterClientOrSingleplayer() && SemiFunc.RunIsLevel()) StatsManager.instance.ItemAdd(instanceName, item.itemName);
+    }
+
     // The host sets a shop item's price and tells the others.
     public void GetValue()
     {

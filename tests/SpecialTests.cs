@@ -191,7 +191,6 @@ public class SpecialTests
         var ducks = UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Where(a => a.item.itemName == "Rubber Duck").ToList();
         Assert.Equal(3, ducks.Count);
         Assert.All(ducks, d => Assert.All(GameDirector.instance.PlayerList, p => Assert.True(Vector3.Distance(p.transform.position, d.transform.position) > 20f)));
-        ducks.ForEach(d => StatsManager.instance.ItemAdd(d.instanceName, d.item.itemName));
 
         ducks[1].GetComponent<PhysGrabObject>().GrabStarted(Host.Player(2).GetComponent<PhysGrabber>());
         Frames.Run(10f);
