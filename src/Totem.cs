@@ -24,6 +24,9 @@ internal static class Totem
     private static readonly AccessTools.FieldRef<ItemAttributes, string> instanceName =
         AccessTools.FieldRefAccess<ItemAttributes, string>("instanceName");
 
+    internal static readonly AccessTools.FieldRef<PlayerAvatar, bool> deadSet =
+        AccessTools.FieldRefAccess<PlayerAvatar, bool>("deadSet");
+
     /// <summary>The players whose totem has popped this level, with what they still hold.</summary>
     private static readonly Dictionary<PlayerAvatar, Pop> pops = new Dictionary<PlayerAvatar, Pop>();
 
@@ -107,7 +110,7 @@ internal static class Totem
             Pop pop = kv.Value;
             if (p == null) { pops.Remove(p); continue; }
             float since = Time.time - pop.At;
-            if (since <= Plugin.TotemShield.Value && !p.deadSet && p.playerHealth.health < pop.Health)
+            if (since <= Plugin.TotemShield.Value && !deadSet(p) && p.playerHealth.health < pop.Health)
                 p.playerHealth.Heal(pop.Health - p.playerHealth.health);
 
             float duration = Plugin.TotemSpeedDuration.Value;
@@ -123,14 +126,17 @@ internal static class Totem
 
 /// <summary>
 /// A player's death: the totem acts first, then No One Left Behind and the recap hear of it.
+/// A call on a player who already lies dead is no new death, so it is ignored.
 /// </summary>
 [HarmonyPatch(typeof(PlayerAvatar), nameof(PlayerAvatar.PlayerDeath))]
 internal static class TotemPlayerDeathPatch
 {
-    private static void Postfix(PlayerAvatar __instance)
+    private static void Prefix(PlayerAvatar __instance, out bool __state) => __state = Totem.deadSet(__instance);
+
+    private static void Postfix(PlayerAvatar __instance, bool __state)
     {
-        // Only the host decides, and only in a real level.
-        if (!Plugin.IsHost || !SemiFunc.RunIsLevel()) return;
+        // Only the host decides, only in a real level, and only for a player who was alive.
+        if (__state || !Plugin.IsHost || !SemiFunc.RunIsLevel()) return;
         try { Totem.Died(__instance); }
         catch (Exception e) { Plugin.Log.LogError($"Totem death hook failed: {e}"); }
         // Each hook has its own try, so a failure in one doesn't stop the others.

@@ -9,8 +9,8 @@ public class TotemTests
     private static ItemAttributes GiveDuck(PlayerAvatar p)
     {
         var duck = ItemCatalog.Spawn(StatsManager.instance.itemDictionary["Rubber Duck"], p.transform.position).GetComponent<ItemAttributes>();
-        StatsManager.instance.ItemAdd(duck.instanceName, duck.item.itemName);
         p.inventory.Add(duck);
+        Frames.Step();
         return duck;
     }
 
@@ -39,12 +39,17 @@ public class TotemTests
     }
 
     [Fact]
-    public void WithoutATotemOrWithTheTotemOffDeathCounts()
+    public void WithoutATotemOrWithTheTotemOffDeathCountsOnce()
     {
         Host.Level(setup: () => Host.Only(Events.Kind.NoDeaths));
         Host.Player(1).playerHealth.Hurt(500);
         Assert.True(Host.Player(1).deadSet);
         Assert.Contains("[NoDeaths] Failed", Host.Log.ToString());
+        // The same death reported again is no new death, and pops no totem on the body.
+        GiveDuck(Host.Player(1));
+        Host.Player(1).PlayerDeath(-1);
+        Assert.True(Host.Player(1).deadSet);
+        Assert.Single(Host.Player(1).inventory);
         Host.ExtractAll(Host.Player(0));
         Frames.Run(6f);
         Assert.Contains("Most Deaths: Player1 (1)", Host.Log.ToString());
