@@ -110,7 +110,7 @@ internal static class ChaosMenu
                     });
                     Section("Full Shop Reroll", Plugin.FullReroll, null, kids =>
                     {
-                        kids.Add(Toggle("Unlimited Rerolls", Plugin.UnlimitedRerolls, null, false));
+                        kids.Add(Toggle("Unlimited Rerolls", Plugin.UnlimitedRerolls, _ => RefreshLabels(), false));
                     });
                     Section("Bigger Shop", Plugin.ShopEnabled, null, kids =>
                     {
@@ -393,6 +393,7 @@ internal static class ChaosMenu
             {
                 entry.Value = v;
                 onChanged?.Invoke(v);
+                RefreshLabels();
             }, p, default, min, max, Mathf.Clamp(entry.Value, min, max), prefix, postfix, REPOSlider.BarBehavior.UpdateWithValue);
             result = slider.rectTransform;
             return result;
@@ -405,7 +406,7 @@ internal static class ChaosMenu
         RectTransform result = null;
         target.AddElementToScrollView(p =>
         {
-            REPOSlider slider = MenuAPI.CreateREPOSlider(label, description, (float v) => entry.Value = v,
+            REPOSlider slider = MenuAPI.CreateREPOSlider(label, description, (float v) => { entry.Value = v; RefreshLabels(); },
                 p, default, min, max, 1, Mathf.Clamp(entry.Value, min, max), prefix, postfix, REPOSlider.BarBehavior.UpdateWithValue);
             result = slider.rectTransform;
             return result;
@@ -437,7 +438,7 @@ internal static class ChaosMenu
             // Stored as a fraction, shown as whole percent: 0.25 shows as 25, clamped to 0..max.
             // Moving the slider writes v / 100.
             int current = Mathf.Clamp(Mathf.RoundToInt(entry.Value * 100f), 0, max);
-            REPOSlider slider = MenuAPI.CreateREPOSlider(label, description, (int v) => entry.Value = v / 100f,
+            REPOSlider slider = MenuAPI.CreateREPOSlider(label, description, (int v) => { entry.Value = v / 100f; RefreshLabels(); },
                 p, default, 0, max, current, "+", "%", REPOSlider.BarBehavior.UpdateWithValue);
             result = slider.rectTransform;
             return result;
