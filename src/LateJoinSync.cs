@@ -23,11 +23,11 @@ namespace ChaosParty
 		{
 			get
 			{
-				if (LateJoin.joinedThisLevel.Count == 0 || PhotonNetwork.CurrentRoom == null)
+				if (joinedThisLevel.Count == 0 || PhotonNetwork.CurrentRoom == null)
 				{
 					return 0;
 				}
-				return LateJoin.joinedThisLevel.Count((int a) => PhotonNetwork.CurrentRoom.Players.ContainsKey(a));
+				return joinedThisLevel.Count(actor => PhotonNetwork.CurrentRoom.Players.ContainsKey(actor));
 			}
 		}
 
@@ -35,8 +35,8 @@ namespace ChaosParty
 		{
 			get
 			{
-				RunManager instance = RunManager.instance;
-				return !(instance == null) && !(instance.levelCurrent == null) && (SemiFunc.RunIsLevel() || SemiFunc.RunIsShop() || SemiFunc.RunIsLobby());
+				RunManager run = RunManager.instance;
+				return run != null && run.levelCurrent != null && (SemiFunc.RunIsLevel() || SemiFunc.RunIsShop() || SemiFunc.RunIsLobby());
 			}
 		}
 
@@ -54,48 +54,48 @@ namespace ChaosParty
 		/// </summary>
 		internal static void Tick()
 		{
-			if (Time.unscaledTime < LateJoin.nextTick)
+			if (Time.unscaledTime < nextTick)
 			{
 				return;
 			}
-			LateJoin.nextTick = Time.unscaledTime + 0.5f;
+			nextTick = Time.unscaledTime + 0.5f;
 			// Without host rights there is nothing to manage, and the flag is reset so a later
 			// host starts fresh.
-			if (!LateJoin.IsHostMP)
+			if (!IsHostMP)
 			{
-				LateJoin.openedByUs = false;
+				openedByUs = false;
 				return;
 			}
 			// The room opens only after the cache cleanup has succeeded and the level has finished
 			// generating, and only while no restart is under way.
-			bool flag = LateJoin.Enabled && LateJoin.cacheClean && LateJoin.InRun && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated && !LateJoin.restarting(RunManager.instance);
-			if (flag && !LateJoin.openedByUs)
+			bool joinable = Enabled && cacheClean && InRun && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated && !restarting(RunManager.instance);
+			if (joinable && !openedByUs)
 			{
-				LateJoin.Open();
+				Open();
 				return;
 			}
-			if (!flag && LateJoin.openedByUs)
+			if (!joinable && openedByUs)
 			{
-				LateJoin.Close("not joinable right now");
+				Close("not joinable right now");
 			}
 		}
 
 		private static void Open()
 		{
-			LateJoin.openedByUs = true;
+			openedByUs = true;
 			PhotonNetwork.SetRoomOpen(true);
 			// Rooms from random matchmaking are made visible in Photon. Otherwise the Steam lobby
 			// is unlocked instead.
-			if (GameManager.instance != null && LateJoin.connectRandom(GameManager.instance))
+			if (GameManager.instance != null && connectRandom(GameManager.instance))
 			{
 				PhotonNetwork.CurrentRoom.IsVisible = true;
 			}
 			else
 			{
-				SteamLobbyManager instance = SteamLobbyManager.instance;
-				if (instance != null)
+				SteamLobbyManager lobby = SteamLobbyManager.instance;
+				if (lobby != null)
 				{
-					instance.UnlockLobby(false);
+					lobby.UnlockLobby(false);
 				}
 			}
 			// RunManager.instance is not null here, since Open is only reached through InRun.
@@ -107,7 +107,7 @@ namespace ChaosParty
 		/// </summary>
 		private static void Close(string reason)
 		{
-			LateJoin.openedByUs = false;
+			openedByUs = false;
 			Room currentRoom = PhotonNetwork.CurrentRoom;
 			if (currentRoom == null)
 			{
@@ -115,10 +115,10 @@ namespace ChaosParty
 			}
 			PhotonNetwork.SetRoomOpen(false);
 			currentRoom.IsVisible = false;
-			SteamLobbyManager instance = SteamLobbyManager.instance;
-			if (instance != null)
+			SteamLobbyManager lobby = SteamLobbyManager.instance;
+			if (lobby != null)
 			{
-				instance.LockLobby();
+				lobby.LockLobby();
 			}
 			Plugin.Log.LogInfo("[LateJoin] Room closed (" + reason + ").");
 		}
@@ -130,14 +130,14 @@ namespace ChaosParty
 		internal static void LevelChanging()
 		{
 			_ = Runner.Instance;
-			LateJoin.cacheClean = (LateJoin.vanillaCleaned = false);
-			LateJoin.joinedThisLevel.Clear();
-			LateJoin.welcomed.Clear();
-			if (LateJoin.openedByUs && LateJoin.IsHostMP)
+			cacheClean = vanillaCleaned = false;
+			joinedThisLevel.Clear();
+			welcomed.Clear();
+			if (openedByUs && IsHostMP)
 			{
-				LateJoin.Close("level change");
+				Close("level change");
 			}
-			LateJoin.openedByUs = false;
+			openedByUs = false;
 		}
 
 		/// <summary>
@@ -147,10 +147,10 @@ namespace ChaosParty
 		/// </summary>
 		internal static void BeforeReload()
 		{
-			LateJoin.cacheClean = false;
-			bool flag = LateJoin.vanillaCleaned;
-			LateJoin.vanillaCleaned = false;
-			if (!LateJoin.Enabled || !LateJoin.IsHostMP || !LateJoin.InRun)
+			cacheClean = false;
+			bool alreadyCleaned = vanillaCleaned;
+			vanillaCleaned = false;
+			if (!Enabled || !IsHostMP || !InRun)
 			{
 				return;
 			}
@@ -161,19 +161,19 @@ namespace ChaosParty
 				Plugin.Log.LogWarning("[LateJoin] Room still open at level change, late joins off for this level.");
 				return;
 			}
-			if (!LateJoin.persistentObjectsSupported())
+			if (!persistentObjectsSupported())
 			{
 				Plugin.Log.LogWarning("[LateJoin] Room doesn't support cache cleanup, late joins off for this level.");
 				return;
 			}
 			// If the game already cleaned the room cache for this reload, this second cleanup
 			// event is skipped.
-			if (!flag)
+			if (!alreadyCleaned)
 			{
 				Hashtable customEventContent = new Hashtable
 				{
 					{
-						LateJoin.keyByteNine,
+						keyByteNine,
 						false
 					}
 				};
@@ -188,9 +188,9 @@ namespace ChaosParty
 					return;
 				}
 			}
-			RunManager instance = RunManager.instance;
-			RunManagerPUN runManagerPUN = LateJoin.runManagerPUN(instance);
-			PhotonView photonView = (runManagerPUN != null) ? LateJoin.punView(runManagerPUN) : null;
+			RunManager run = RunManager.instance;
+			RunManagerPUN pun = runManagerPUN(run);
+			PhotonView photonView = (pun != null) ? punView(pun) : null;
 			if (photonView == null)
 			{
 				Plugin.Log.LogWarning("[LateJoin] Level sync not found, late joins off for this level.");
@@ -198,20 +198,15 @@ namespace ChaosParty
 			}
 			// OthersBuffered keeps this call in the room cache. Anyone who joins later then
 			// receives the current level name and levelsCompleted.
-			photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, new object[]
-			{
-				instance.levelCurrent.name,
-				instance.levelsCompleted,
-				false
-			});
+			photonView.RPC("UpdateLevelRPC", RpcTarget.OthersBuffered, run.levelCurrent.name, run.levelsCompleted, false);
 			// This is set only once every check above has passed. Tick will not reopen the room
 			// while it is false.
-			LateJoin.cacheClean = true;
+			cacheClean = true;
 		}
 
 		internal static void VanillaCleaned()
 		{
-			LateJoin.vanillaCleaned = true;
+			vanillaCleaned = true;
 		}
 
 		/// <summary>
@@ -220,11 +215,11 @@ namespace ChaosParty
 		/// </summary>
 		internal static void PlayerEntered(Player player)
 		{
-			if (player == null || !LateJoin.IsHostMP || !LateJoin.InRun)
+			if (player == null || !IsHostMP || !InRun)
 			{
 				return;
 			}
-			LateJoin.joinedThisLevel.Add(player.ActorNumber);
+			joinedThisLevel.Add(player.ActorNumber);
 			Plugin.Log.LogInfo("[LateJoin] " + player.NickName + " joined mid-run.");
 		}
 
@@ -238,11 +233,11 @@ namespace ChaosParty
 			// welcomed.Add returns false for an actor already welcomed, so Welcome runs at most
 			// once per actor per level. Only actors seen by PlayerEntered during this level
 			// qualify.
-			if (!LateJoin.joinedThisLevel.Contains(actorNumber) || !LateJoin.welcomed.Add(actorNumber))
+			if (!joinedThisLevel.Contains(actorNumber) || !welcomed.Add(actorNumber))
 			{
 				return;
 			}
-			Runner.Run(LateJoin.Welcome(avatar.photonView.Owner, SemiFunc.PlayerGetSteamID(avatar), SemiFunc.PlayerGetName(avatar), known));
+			Runner.Run(Welcome(avatar.photonView.Owner, SemiFunc.PlayerGetSteamID(avatar), SemiFunc.PlayerGetName(avatar), known));
 		}
 
 		/// <summary>
@@ -251,7 +246,7 @@ namespace ChaosParty
 		/// </summary>
 		private static bool StillHere(Player player)
 		{
-			return LateJoin.IsHostMP && player != null && PhotonNetwork.CurrentRoom.Players.ContainsKey(player.ActorNumber);
+			return IsHostMP && player != null && PhotonNetwork.CurrentRoom.Players.ContainsKey(player.ActorNumber);
 		}
 
 		/// <summary>
@@ -263,102 +258,93 @@ namespace ChaosParty
 		{
 			try
 			{
-				LateJoin.SyncLayout(player);
+				SyncLayout(player);
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				Plugin.Log.LogError(string.Format("[LateJoin] Layout sync failed: {0}", arg));
+				Plugin.Log.LogError($"[LateJoin] Layout sync failed: {e}");
 			}
 			try
 			{
-				LateJoin.SyncIntroDone(player);
+				SyncIntroDone(player);
 			}
-			catch (Exception arg2)
+			catch (Exception e)
 			{
-				Plugin.Log.LogError(string.Format("[LateJoin] Intro sync failed: {0}", arg2));
+				Plugin.Log.LogError($"[LateJoin] Intro sync failed: {e}");
 			}
-			PunManager instance = PunManager.instance;
-			if (instance != null)
+			PunManager pun = PunManager.instance;
+			if (pun != null)
 			{
-				instance.SyncAllDictionaries();
+				pun.SyncAllDictionaries();
 			}
-			Plugin.Log.LogInfo(string.Concat(new string[]
-			{
-				"[LateJoin] Sent stats to ",
-				name,
-				" (",
-				known ? "in this save" : "new to this save",
-				")."
-			}));
+			Plugin.Log.LogInfo($"[LateJoin] Sent stats to {name} ({(known ? "in this save" : "new to this save")}).");
 			yield return new WaitForSeconds(5f);
-			if (!LateJoin.StillHere(player))
+			if (!StillHere(player))
 			{
 				yield break;
 			}
 			try
 			{
-				LateJoin.SyncIntroDone(player);
+				SyncIntroDone(player);
 			}
-			catch (Exception arg3)
+			catch (Exception e)
 			{
-				Plugin.Log.LogError(string.Format("[LateJoin] Intro sync failed: {0}", arg3));
-			}
-			try
-			{
-				LateJoin.Resync(player);
-			}
-			catch (Exception arg4)
-			{
-				Plugin.Log.LogError(string.Format("[LateJoin] Level resync failed: {0}", arg4));
+				Plugin.Log.LogError($"[LateJoin] Intro sync failed: {e}");
 			}
 			try
 			{
-				LateJoin.SyncProps(player);
+				Resync(player);
 			}
-			catch (Exception arg5)
+			catch (Exception e)
 			{
-				Plugin.Log.LogError(string.Format("[LateJoin] Prop sync failed: {0}", arg5));
+				Plugin.Log.LogError($"[LateJoin] Level resync failed: {e}");
+			}
+			try
+			{
+				SyncProps(player);
+			}
+			catch (Exception e)
+			{
+				Plugin.Log.LogError($"[LateJoin] Prop sync failed: {e}");
 			}
 			if (!known && Plugin.StarterKitEnabled.Value)
 			{
 				// Max(1, …) keeps the divisor away from zero. For example, with 3 levels per
 				// upgrade, 7 levels completed and a cap of 5, the kit is Min(5, 7/3) = 2 upgrades.
-				int num = Mathf.Max(1, Plugin.StarterKitLevelsPer.Value);
-				int num2 = Mathf.Min(Plugin.StarterKitMax.Value, RunManager.instance.levelsCompleted / num);
-				if (num2 > 0)
+				int levelsPer = Mathf.Max(1, Plugin.StarterKitLevelsPer.Value);
+				int kitSize = Mathf.Min(Plugin.StarterKitMax.Value, RunManager.instance.levelsCompleted / levelsPer);
+				if (kitSize > 0)
 				{
 					yield return new WaitForSeconds(5f);
-					if (LateJoin.StillHere(player))
+					if (StillHere(player))
 					{
 						// The avatar is looked up again by Steam ID after the waits, not reused
 						// from registration.
 						PlayerAvatar playerAvatar = SemiFunc.PlayerAvatarGetFromSteamID(steamID);
-						if (!(playerAvatar == null))
+						if (playerAvatar != null)
 						{
 							Dictionary<string, int> kit = new Dictionary<string, int>();
 							// Random picks may repeat, so they are counted per key. Two draws of
 							// the same upgrade become one Give with an amount of 2.
-							for (int i = 0; i < num2; i++)
+							for (int i = 0; i < kitSize; i++)
 							{
 								string key = Upgrades.PickRandom();
-								int value;
-								kit.TryGetValue(key, out value);
+								kit.TryGetValue(key, out int value);
 								kit[key] = value + 1;
 							}
-							foreach (KeyValuePair<string, int> keyValuePair in kit)
+							foreach (KeyValuePair<string, int> upgrade in kit)
 							{
-								Upgrades.Give(steamID, keyValuePair.Key, keyValuePair.Value);
+								Upgrades.Give(steamID, upgrade.Key, upgrade.Value);
 							}
 							Upgrades.Flash(playerAvatar);
-							string text = string.Join(", ", from kv in kit
-							select string.Format("+{0} {1}", kv.Value, Upgrades.Pretty(kv.Key)));
-							Announce.Truck("<b>" + name + "</b> joined. Starter kit: " + text, false);
-							Plugin.Log.LogInfo("[LateJoin] Starter kit for " + name + ": " + text);
+							string kitText = string.Join(", ", from kv in kit
+							select $"+{kv.Value} {Upgrades.Pretty(kv.Key)}");
+							Announce.Truck("<b>" + name + "</b> joined. Starter kit: " + kitText, false);
+							Plugin.Log.LogInfo("[LateJoin] Starter kit for " + name + ": " + kitText);
 						}
 					}
 				}
 			}
-			yield break;
 		}
 
 		/// <summary>
@@ -367,13 +353,13 @@ namespace ChaosParty
 		/// </summary>
 		private static object[] Flags(Module module, string[] names)
 		{
-			object[] array = new object[names.Length + 1];
+			object[] flags = new object[names.Length + 1];
 			for (int i = 0; i < names.Length; i++)
 			{
-				array[i] = AccessTools.Field(typeof(Module), names[i]).GetValue(module);
+				flags[i] = AccessTools.Field(typeof(Module), names[i]).GetValue(module);
 			}
-			array[names.Length] = AccessTools.Field(typeof(Module), "First").GetValue(module);
-			return array;
+			flags[names.Length] = AccessTools.Field(typeof(Module), "First").GetValue(module);
+			return flags;
 		}
 
 		/// <summary>
@@ -381,47 +367,41 @@ namespace ChaosParty
 		/// </summary>
 		private static void SyncLayout(Player to)
 		{
-			int num = 0;
+			int modules = 0;
 			foreach (Module module in UnityEngine.Object.FindObjectsByType<Module>(FindObjectsInactive.Include, FindObjectsSortMode.None))
 			{
-				PhotonView photonView = LateJoin.modView(module);
-				if (!(photonView == null))
+				PhotonView photonView = modView(module);
+				if (photonView != null)
 				{
 					if (module.type == Module.Type.Mega)
 					{
-						photonView.RPC("ModuleConnectionSetMegaRPC", to, LateJoin.Flags(module, LateJoin.megaSides));
+						photonView.RPC("ModuleConnectionSetMegaRPC", to, Flags(module, megaSides));
 					}
 					else
 					{
-						photonView.RPC("ModuleConnectionSetRPC", to, LateJoin.Flags(module, LateJoin.normalSides));
+						photonView.RPC("ModuleConnectionSetRPC", to, Flags(module, normalSides));
 					}
-					num++;
+					modules++;
 				}
 			}
-			ValuableDirector instance = ValuableDirector.instance;
-			PhotonView photonView2 = (instance != null) ? instance.GetComponent<PhotonView>() : null;
-			if (photonView2 != null)
+			ValuableDirector director = ValuableDirector.instance;
+			PhotonView directorView = (director != null) ? director.GetComponent<PhotonView>() : null;
+			if (directorView != null)
 			{
-				int num2 = (int)AccessTools.Field(typeof(ValuableDirector), "valuableTargetAmount").GetValue(instance);
-				int num3 = (int)AccessTools.Field(typeof(ValuableDirector), "cosmeticWorldObjectTargetAmount").GetValue(instance);
+				int valuables = (int)AccessTools.Field(typeof(ValuableDirector), "valuableTargetAmount").GetValue(director);
+				int cosmetics = (int)AccessTools.Field(typeof(ValuableDirector), "cosmeticWorldObjectTargetAmount").GetValue(director);
 				// Negative targets are not sent.
-				if (num2 >= 0)
+				if (valuables >= 0)
 				{
-					photonView2.RPC("ValuablesTargetSetRPC", to, new object[]
-					{
-						num2
-					});
+					directorView.RPC("ValuablesTargetSetRPC", to, valuables);
 				}
-				if (num3 >= 0)
+				if (cosmetics >= 0)
 				{
-					photonView2.RPC("CosmeticWorldObjectTargetSetRPC", to, new object[]
-					{
-						num3
-					});
+					directorView.RPC("CosmeticWorldObjectTargetSetRPC", to, cosmetics);
 				}
-				photonView2.RPC("VolumesAndSwitchSetupRPC", to, Array.Empty<object>());
+				directorView.RPC("VolumesAndSwitchSetupRPC", to);
 			}
-			Plugin.Log.LogInfo(string.Format("[LateJoin] Sent level layout to {0} ({1} modules).", to.NickName, num));
+			Plugin.Log.LogInfo($"[LateJoin] Sent level layout to {to.NickName} ({modules} modules).");
 		}
 
 		/// <summary>
@@ -430,28 +410,28 @@ namespace ChaosParty
 		/// </summary>
 		private static List<KeyValuePair<int, int>> BrokenProps()
 		{
-			if (!(LateJoin.brokenLevel == LevelGenerator.Instance))
+			if (brokenLevel != LevelGenerator.Instance)
 			{
-				LateJoin.brokenProps.Clear();
-				LateJoin.brokenLevel = LevelGenerator.Instance;
+				brokenProps.Clear();
+				brokenLevel = LevelGenerator.Instance;
 			}
-			return LateJoin.brokenProps;
+			return brokenProps;
 		}
 
 		internal static void PropBroken(PhysGrabObject obj)
 		{
-			if (!LateJoin.IsHostMP || obj == null)
+			if (!IsHostMP || obj == null)
 			{
 				return;
 			}
-			PhotonView component = obj.GetComponent<PhotonView>();
+			PhotonView view = obj.GetComponent<PhotonView>();
 			// Views with no id are skipped. Views whose ViewID equals their InstantiationId and
 			// that the host owns are also skipped, so they are never replayed as destroyed.
-			if (component == null || component.ViewID == 0 || (component.ViewID == component.InstantiationId && component.IsMine))
+			if (view == null || view.ViewID == 0 || (view.ViewID == view.InstantiationId && view.IsMine))
 			{
 				return;
 			}
-			LateJoin.BrokenProps().Add(new KeyValuePair<int, int>(component.ViewID, component.Prefix));
+			BrokenProps().Add(new KeyValuePair<int, int>(view.ViewID, view.Prefix));
 		}
 
 		/// <summary>
@@ -460,7 +440,7 @@ namespace ChaosParty
 		/// </summary>
 		private static void SendRpc(int viewID, int prefix, string method, Player to)
 		{
-			Hashtable hashtable = new Hashtable
+			Hashtable content = new Hashtable
 			{
 				{
 					(byte)0,
@@ -478,7 +458,7 @@ namespace ChaosParty
 			// The prefix key is only added when the prefix is positive. It is narrowed to short.
 			if (prefix > 0)
 			{
-				hashtable[(byte)1] = (short)prefix;
+				content[(byte)1] = (short)prefix;
 			}
 			RaiseEventOptions raiseEventOptions = new RaiseEventOptions
 			{
@@ -487,36 +467,36 @@ namespace ChaosParty
 					to.ActorNumber
 				}
 			};
-			PhotonNetwork.NetworkingClient.OpRaiseEvent(200, hashtable, raiseEventOptions, SendOptions.SendReliable);
+			PhotonNetwork.NetworkingClient.OpRaiseEvent(200, content, raiseEventOptions, SendOptions.SendReliable);
 		}
 
 		private static void SyncProps(Player to)
 		{
-			int num = 0;
-			int num2 = 0;
-			foreach (KeyValuePair<int, int> keyValuePair in LateJoin.BrokenProps())
+			int broken = 0;
+			int hidden = 0;
+			foreach (KeyValuePair<int, int> prop in BrokenProps())
 			{
-				LateJoin.SendRpc(keyValuePair.Key, keyValuePair.Value, "DestroyPhysGrabObjectRPC", to);
-				num++;
+				SendRpc(prop.Key, prop.Value, "DestroyPhysGrabObjectRPC", to);
+				broken++;
 			}
 			// A prop switch that has finished setup with its PropParent inactive counts as hidden.
 			// Each networked child of that parent is sent as destroyed.
 			foreach (ValuablePropSwitch valuablePropSwitch in UnityEngine.Object.FindObjectsByType<ValuablePropSwitch>(FindObjectsInactive.Include, FindObjectsSortMode.None))
 			{
-				if (!(valuablePropSwitch == null) && (bool)AccessTools.Field(typeof(ValuablePropSwitch), "SetupComplete").GetValue(valuablePropSwitch) && !(valuablePropSwitch.PropParent == null) && !valuablePropSwitch.PropParent.activeSelf)
+				if (valuablePropSwitch != null && (bool)AccessTools.Field(typeof(ValuablePropSwitch), "SetupComplete").GetValue(valuablePropSwitch) && valuablePropSwitch.PropParent != null && !valuablePropSwitch.PropParent.activeSelf)
 				{
 					foreach (PhysGrabObject physGrabObject in valuablePropSwitch.PropParent.GetComponentsInChildren<PhysGrabObject>(true))
 					{
-						PhotonView component = physGrabObject.GetComponent<PhotonView>();
-						if (!(component == null) && component.ViewID != 0)
+						PhotonView view = physGrabObject.GetComponent<PhotonView>();
+						if (view != null && view.ViewID != 0)
 						{
-							LateJoin.SendRpc(component.ViewID, component.Prefix, "DestroyPhysGrabObjectRPC", to);
-							num2++;
+							SendRpc(view.ViewID, view.Prefix, "DestroyPhysGrabObjectRPC", to);
+							hidden++;
 						}
 					}
 				}
 			}
-			Plugin.Log.LogInfo(string.Format("[LateJoin] Sent props to {0} ({1} broken, {2} hidden).", to.NickName, num, num2));
+			Plugin.Log.LogInfo($"[LateJoin] Sent props to {to.NickName} ({broken} broken, {hidden} hidden).");
 		}
 
 		/// <summary>
@@ -527,30 +507,30 @@ namespace ChaosParty
 		private static void SyncIntroDone(Player to)
 		{
 			int actorNumber = PhotonNetwork.LocalPlayer.ActorNumber;
-			List<PhotonView> list = new List<PhotonView>();
+			List<PhotonView> introDone = new List<PhotonView>();
 			foreach (PlayerAvatar playerAvatar in GameDirector.instance.PlayerList)
 			{
 				PhotonView photonView = (playerAvatar != null) ? playerAvatar.photonView : null;
-				if (!(photonView == null) && photonView.Owner != null && photonView.Owner != to && LateJoin.paIntroDone(playerAvatar))
+				if (photonView != null && photonView.Owner != null && photonView.Owner != to && paIntroDone(playerAvatar))
 				{
-					list.Add(photonView);
+					introDone.Add(photonView);
 				}
 			}
 			// When no other player has finished the intro, nothing is sent.
-			if (list.Count == 0)
+			if (introDone.Count == 0)
 			{
 				return;
 			}
-			List<int> list2 = new List<int>();
-			List<int> list3 = new List<int>();
-			foreach (PhotonView photonView2 in list)
+			List<int> toLocal = new List<int>();
+			List<int> toOwner = new List<int>();
+			foreach (PhotonView view in introDone)
 			{
-				if (photonView2.OwnerActorNr != actorNumber)
+				if (view.OwnerActorNr != actorNumber)
 				{
-					list2.Add(photonView2.ViewID);
-					list2.Add(actorNumber);
-					list3.Add(photonView2.ViewID);
-					list3.Add(photonView2.OwnerActorNr);
+					toLocal.Add(view.ViewID);
+					toLocal.Add(actorNumber);
+					toOwner.Add(view.ViewID);
+					toOwner.Add(view.OwnerActorNr);
 				}
 			}
 			RaiseEventOptions raiseEventOptions = new RaiseEventOptions
@@ -560,19 +540,19 @@ namespace ChaosParty
 					to.ActorNumber
 				}
 			};
-			if (list2.Count > 0)
+			if (toLocal.Count > 0)
 			{
-				PhotonNetwork.NetworkingClient.OpRaiseEvent(212, list2.ToArray(), raiseEventOptions, SendOptions.SendReliable);
+				PhotonNetwork.NetworkingClient.OpRaiseEvent(212, toLocal.ToArray(), raiseEventOptions, SendOptions.SendReliable);
 			}
-			foreach (PhotonView photonView3 in list)
+			foreach (PhotonView view in introDone)
 			{
-				photonView3.RPC("LoadingLevelAnimationCompletedRPC", to, Array.Empty<object>());
+				view.RPC("LoadingLevelAnimationCompletedRPC", to);
 			}
-			if (list3.Count > 0)
+			if (toOwner.Count > 0)
 			{
-				PhotonNetwork.NetworkingClient.OpRaiseEvent(212, list3.ToArray(), raiseEventOptions, SendOptions.SendReliable);
+				PhotonNetwork.NetworkingClient.OpRaiseEvent(212, toOwner.ToArray(), raiseEventOptions, SendOptions.SendReliable);
 			}
-			Plugin.Log.LogInfo(string.Format("[LateJoin] Sent level intro state to {0} ({1} players).", to.NickName, list.Count));
+			Plugin.Log.LogInfo($"[LateJoin] Sent level intro state to {to.NickName} ({introDone.Count} players).");
 		}
 
 		/// <summary>
@@ -584,110 +564,89 @@ namespace ChaosParty
 			{
 				return;
 			}
-			int num = 0;
-			RoundDirector instance = RoundDirector.instance;
-			PhotonView photonView = (instance != null) ? LateJoin.rdView(instance) : null;
-			if (photonView != null)
+			int sent = 0;
+			RoundDirector round = RoundDirector.instance;
+			PhotonView roundView = (round != null) ? rdView(round) : null;
+			if (roundView != null)
 			{
-				photonView.RPC("StartRoundRPC", to, new object[]
+				roundView.RPC("StartRoundRPC", to, rdHaulGoal(round));
+				sent++;
+				ExtractionPoint current = rdCurrent(round);
+				foreach (GameObject pointObject in rdPoints(round))
 				{
-					LateJoin.rdHaulGoal(instance)
-				});
-				num++;
-				ExtractionPoint extractionPoint = LateJoin.rdCurrent(instance);
-				foreach (GameObject gameObject in LateJoin.rdPoints(instance))
-				{
-					ExtractionPoint extractionPoint2 = (gameObject != null) ? gameObject.GetComponent<ExtractionPoint>() : null;
-					PhotonView photonView2 = (extractionPoint2 != null) ? LateJoin.epView(extractionPoint2) : null;
-					if (!(photonView2 == null) && !(extractionPoint2 == extractionPoint) && LateJoin.epState(extractionPoint2) == ExtractionPoint.State.Completed)
+					ExtractionPoint point = (pointObject != null) ? pointObject.GetComponent<ExtractionPoint>() : null;
+					PhotonView pointView = (point != null) ? epView(point) : null;
+					if (pointView != null && point != current && epState(point) == ExtractionPoint.State.Completed)
 					{
-						photonView2.RPC("StateSetRPC", to, new object[]
-						{
-							ExtractionPoint.State.Completed
-						});
-						num++;
+						pointView.RPC("StateSetRPC", to, ExtractionPoint.State.Completed);
+						sent++;
 					}
 				}
 				// The current extraction point is handled after the loop, which skips it. If it is
 				// completed, only its state is sent. Otherwise three calls go out: activation,
 				// Active state and haul goal, which is why the count goes up by 3.
-				if (extractionPoint != null && LateJoin.epView(extractionPoint) != null)
+				if (current != null && epView(current) != null)
 				{
-					PhotonView photonView3 = LateJoin.epView(extractionPoint);
-					if (LateJoin.epState(extractionPoint) == ExtractionPoint.State.Completed)
+					PhotonView currentView = epView(current);
+					if (epState(current) == ExtractionPoint.State.Completed)
 					{
-						photonView3.RPC("StateSetRPC", to, new object[]
-						{
-							ExtractionPoint.State.Completed
-						});
-						num++;
+						currentView.RPC("StateSetRPC", to, ExtractionPoint.State.Completed);
+						sent++;
 					}
 					else
 					{
-						photonView.RPC("ExtractionPointActivateRPC", to, new object[]
-						{
-							photonView3.ViewID
-						});
-						photonView3.RPC("StateSetRPC", to, new object[]
-						{
-							ExtractionPoint.State.Active
-						});
-						photonView3.RPC("HaulGoalSetRPC", to, new object[]
-						{
-							extractionPoint.haulGoal
-						});
-						num += 3;
+						roundView.RPC("ExtractionPointActivateRPC", to, currentView.ViewID);
+						currentView.RPC("StateSetRPC", to, ExtractionPoint.State.Active);
+						currentView.RPC("HaulGoalSetRPC", to, current.haulGoal);
+						sent += 3;
 					}
 				}
-				if (LateJoin.rdAllDone(instance))
+				if (rdAllDone(round))
 				{
-					photonView.RPC("ExtractionCompletedAllRPC", to, Array.Empty<object>());
-					num++;
+					roundView.RPC("ExtractionCompletedAllRPC", to);
+					sent++;
 				}
 			}
 			if (ValuableDirector.instance != null)
 			{
-				foreach (ValuableObject valuableObject in ValuableDirector.instance.valuableList)
+				foreach (ValuableObject valuable in ValuableDirector.instance.valuableList)
 				{
-					PhotonView photonView4 = (valuableObject != null) ? LateJoin.voView(valuableObject) : null;
-					if (!(photonView4 == null) && photonView4.ViewID != 0)
+					PhotonView view = (valuable != null) ? voView(valuable) : null;
+					if (view != null && view.ViewID != 0)
 					{
-						if (LateJoin.voValueSet(valuableObject))
+						if (voValueSet(valuable))
 						{
-							photonView4.RPC("DollarValueSetRPC", to, new object[]
-							{
-								LateJoin.voValue(valuableObject)
-							});
-							num++;
+							view.RPC("DollarValueSetRPC", to, voValue(valuable));
+							sent++;
 						}
-						if (LateJoin.voDiscovered(valuableObject))
+						if (voDiscovered(valuable))
 						{
-							photonView4.RPC("DiscoverRPC", to, Array.Empty<object>());
-							num++;
+							view.RPC("DiscoverRPC", to);
+							sent++;
 						}
 					}
 				}
 			}
-			if (instance != null)
+			if (round != null)
 			{
-				foreach (GameObject gameObject2 in instance.dollarHaulList)
+				foreach (GameObject hauled in round.dollarHaulList)
 				{
-					ValuableObject valuableObject2 = (gameObject2 != null) ? gameObject2.GetComponent<ValuableObject>() : null;
-					PhotonView photonView5 = (valuableObject2 != null) ? LateJoin.voView(valuableObject2) : null;
-					if (!(photonView5 == null) && photonView5.ViewID != 0)
+					ValuableObject valuable = (hauled != null) ? hauled.GetComponent<ValuableObject>() : null;
+					PhotonView view = (valuable != null) ? voView(valuable) : null;
+					if (view != null && view.ViewID != 0)
 					{
-						photonView5.RPC("AddToDollarHaulListRPC", to, Array.Empty<object>());
-						num++;
+						view.RPC("AddToDollarHaulListRPC", to);
+						sent++;
 					}
 				}
 			}
-			foreach (PhysGrabHinge physGrabHinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
+			foreach (PhysGrabHinge hinge in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
 			{
-				PhotonView photonView6 = LateJoin.hingeView(physGrabHinge);
-				if (!(photonView6 == null) && photonView6.ViewID != 0 && LateJoin.hingeBroken(physGrabHinge) && !LateJoin.hingeDead(physGrabHinge))
+				PhotonView view = hingeView(hinge);
+				if (view != null && view.ViewID != 0 && hingeBroken(hinge) && !hingeDead(hinge))
 				{
-					photonView6.RPC("HingeBreakRPC", to, Array.Empty<object>());
-					num++;
+					view.RPC("HingeBreakRPC", to);
+					sent++;
 				}
 			}
 			if (EnemyDirector.instance != null && EnemyDirector.instance.enemiesSpawned != null)
@@ -696,10 +655,10 @@ namespace ChaosParty
 				{
 					// Enemies that are listed but not spawned are despawned on the newcomer's
 					// side.
-					if (!(enemyParent == null) && !(enemyParent.photonView == null) && !LateJoin.enemySpawned(enemyParent))
+					if (enemyParent != null && enemyParent.photonView != null && !enemySpawned(enemyParent))
 					{
-						enemyParent.photonView.RPC("DespawnRPC", to, Array.Empty<object>());
-						num++;
+						enemyParent.photonView.RPC("DespawnRPC", to);
+						sent++;
 					}
 				}
 			}
@@ -709,17 +668,14 @@ namespace ChaosParty
 				{
 					// The newcomer's own avatar is skipped. Any other disabled or dead avatar gets
 					// PlayerDeathRPC with -1.
-					if (!(playerAvatar == null) && !(playerAvatar.photonView == null) && playerAvatar.photonView.Owner != to && (LateJoin.playerDisabled(playerAvatar) || LateJoin.playerDeadSet(playerAvatar)))
+					if (playerAvatar != null && playerAvatar.photonView != null && playerAvatar.photonView.Owner != to && (playerDisabled(playerAvatar) || playerDeadSet(playerAvatar)))
 					{
-						playerAvatar.photonView.RPC("PlayerDeathRPC", to, new object[]
-						{
-							-1
-						});
-						num++;
+						playerAvatar.photonView.RPC("PlayerDeathRPC", to, -1);
+						sent++;
 					}
 				}
 			}
-			Plugin.Log.LogInfo(string.Format("[LateJoin] Resynced level for {0} ({1} updates).", to.NickName, num));
+			Plugin.Log.LogInfo($"[LateJoin] Resynced level for {to.NickName} ({sent} updates).");
 		}
 
 		private static bool openedByUs;
@@ -740,7 +696,7 @@ namespace ChaosParty
 
 		private static readonly AccessTools.FieldRef<RunManagerPUN, PhotonView> punView = AccessTools.FieldRefAccess<RunManagerPUN, PhotonView>("photonView");
 
-		private static readonly Func<bool> persistentObjectsSupported = AccessTools.MethodDelegate<Func<bool>>(AccessTools.Method(typeof(PhotonNetwork), "PersistentObjectsSupported", null, null), null, true);
+		private static readonly Func<bool> persistentObjectsSupported = AccessTools.MethodDelegate<Func<bool>>(AccessTools.Method(typeof(PhotonNetwork), "PersistentObjectsSupported"));
 
 		private static readonly object keyByteNine = AccessTools.Field(typeof(PhotonNetwork), "keyByteNine").GetValue(null);
 
