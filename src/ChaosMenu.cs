@@ -219,7 +219,7 @@ internal static class ChaosMenu
         // `selected` persists between opens; the clamp keeps it a valid index.
         selected = Mathf.Clamp(selected, 0, categories.Count - 1);
 
-        left = MenuAPI.CreateREPOPopupPage("Chaos Party <size=45%><color=#9a9a9a>v1.2.0</color></size>", REPOPopupPage.PresetSide.Left, false, true, 4f);
+        left = MenuAPI.CreateREPOPopupPage($"Chaos Party <size=45%><color=#9a9a9a>v{Plugin.DisplayVersion}</color></size>", REPOPopupPage.PresetSide.Left, false, true, 4f);
         left.onEscapePressed = () =>
         {
             // Escape also closes the right page, not just the left.

@@ -109,9 +109,9 @@ public class Plugin : BaseUnityPlugin
             "Raise the lobby player limit.");
         // The range 2..250 matches Target's clamp and SteamLobbyHardMax; BepInEx keeps file values
         // inside it.
-        MaxPlayers = Config.Bind("Unlimited Players", "Max Players", 250,
+        MaxPlayers = Config.Bind("Unlimited Players", "Max Players", Players.SteamLobbyHardMax,
             new ConfigDescription("Maximum players in lobbies you host. 250 is the Steam lobby maximum.",
-                new AcceptableValueRange<int>(2, 250)));
+                new AcceptableValueRange<int>(2, Players.SteamLobbyHardMax)));
         // No range: Target ignores values of 0 or less, and SliderMax ignores 1 or less.
         DetectedPhotonCap = Config.Bind("Unlimited Players", "Detected Photon Cap", 0,
             "Room size cap reported by Photon's server (0 = none detected). Filled in automatically.");
