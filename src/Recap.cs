@@ -129,8 +129,8 @@ internal static class Recap {
                 // A valuable inside or on top of a cart has no hand on it of its own.
                 PhysGrabObjectImpactDetector det = objectImpact(o);
                 PhysGrabCart cart = det != null ? currentCart(det) : null;
-                PhysGrabObject c2 = cart != null ? cartObject(cart) : null;
-                grabbers = c2 != null ? c2.playerGrabbing : null;
+                PhysGrabObject cartObj = cart != null ? cartObject(cart) : null;
+                grabbers = cartObj != null ? cartObj.playerGrabbing : null;
                 share = CartShare;
             }
             int n = Valid(grabbers);

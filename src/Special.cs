@@ -83,10 +83,10 @@ namespace ChaosParty
         }
         private static readonly List<Duck> ducks = new List<Duck>();
 
-        // SILENT PAYDAY
+        // PAYDAY
         private const float PaydayShare = 0.3f;
 
-        // AUDITOR RETURNS
+        // AUDIT
         private const float AuditCut = 0.25f;
         private const float AuditStock = 1.5f;
         private const float AuditPrice = 0.6f;
@@ -580,7 +580,7 @@ namespace ChaosParty
 
             // Death can fire more than once for the same enemy. Repeats within 3 seconds of the
             // last one for that EnemyHealth are ignored, so no kill is paid twice.
-            int key = ((UnityEngine.Object)h).GetInstanceID();
+            int key = h.GetInstanceID();
             if (lastDeath.TryGetValue(key, out float last) && Time.time - last < 3f) return;
             lastDeath[key] = Time.time;
 
