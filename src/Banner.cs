@@ -46,7 +46,7 @@ internal static class Banner
             }
             catch (Exception e) { Plugin.Log.LogWarning("Banner send failed: " + e.Message); }
         }
-        ChaosParty.Runner.Run(Show(title, lines, endOfLevel));
+        Runner.Run(Show(title, lines, endOfLevel));
     }
 
     private static void OnEvent(ExitGames.Client.Photon.EventData data)
@@ -61,7 +61,7 @@ internal static class Banner
             string[] lines = args[1] as string[] ?? Array.Empty<string>();
             if (string.IsNullOrEmpty(title)) return;
             bool endOfLevel = args.Length > 2 && args[2] is bool e && e;
-            ChaosParty.Runner.Run(Show(title, lines, endOfLevel));
+            Runner.Run(Show(title, lines, endOfLevel));
         }
         catch (Exception e) { Plugin.Log.LogWarning("Banner receive failed: " + e.Message); }
     }

@@ -48,11 +48,11 @@ namespace ChaosParty
         /// Picks the overload taking List&lt;ItemSpawn&gt;, built by reflection because ItemSpawn
         /// is a nested type of PunManager.
         /// </summary>
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             var itemSpawn = AccessTools.Inner(typeof(PunManager), "ItemSpawn");
             return AccessTools.Method(typeof(PunManager), "ShopPopulateItemVolumes",
-                new[] { typeof(System.Collections.Generic.List<>).MakeGenericType(itemSpawn) });
+                new[] { typeof(List<>).MakeGenericType(itemSpawn) });
         }
 
         /// <summary>
